@@ -269,10 +269,14 @@ namespace VelneVan.Tests
         public void BoundaryMoodBelongsToTheHigherZone()
         {
             Load();
-            foreach (var (mood, label, level) in new[] { (0.25f, "low mood", 0.75f), (0.50f, "balanced", 1f), (0.70f, "motivated", 1.5f) })
+            foreach (var (mood, label, severity, level) in new[] { (0.25f, "low mood", 0.60f, 0.75f), (0.50f, "balanced", 0.35f, 1f), (0.70f, "motivated", 0.10f, 1.5f) })
             {
-                var pawn = MarkedColonist(mood);
-                Assert.Equal(label, pawn.health.hediffSet.GetFirstHediffOfDef(Def).LabelBase);
+                var game = new Game();
+                var pawn = Spawn(AddMap(game), Faction.OfPlayer, mood);
+                Run(game, 500);
+                var condition = pawn.health.hediffSet.GetFirstHediffOfDef(Def);
+                Assert.Equal(label, condition.LabelBase);
+                Assert.Equal(severity, condition.Severity);
                 Assert.Equal(level, Level(pawn, PawnCapacityDefOf.Consciousness));
             }
         }
