@@ -58,9 +58,13 @@ namespace VelneVan
                     if (mentalStateHandlerType != null) break;
                 }
 
-                // Warns only when no assembly contains a type with that name.
+                // Warns only when no assembly contains a type with that name. A type found here
+                // gets the same prefix.
                 if (mentalStateHandlerType == null)
                     Log.Warning("[Lanrirel's Melancholia] MentalStateHandler not found — mental breaks may still occur.");
+                else if (AccessTools.Method(mentalStateHandlerType, "TryStartMentalState") is MethodInfo fallbackMethod)
+                    harmony.Patch(fallbackMethod,
+                        prefix: new HarmonyMethod(typeof(Patch_BlockMentalBreaks), nameof(Patch_BlockMentalBreaks.Prefix)));
             }
 
             // --- Consciousness modifier (via CalculateCapacityLevel) ---
