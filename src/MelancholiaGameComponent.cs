@@ -16,15 +16,15 @@ namespace VelneVan
         /// A plain counter rather than the game tick. The class saves nothing, so after a load the
         /// count restarts from zero.
         /// </summary>
-        private int checkInterval = 0;
+        private int ticksSinceCheck = 0;
 
         public MelancholiaGameComponent(Game game) { }
 
         public override void GameComponentTick()
         {
-            checkInterval++;
-            if (checkInterval < CheckEveryTicks) return;
-            checkInterval = 0;
+            ticksSinceCheck++;
+            if (ticksSinceCheck < CheckEveryTicks) return;
+            ticksSinceCheck = 0;
 
             var def = DefDatabase<HediffDef>.GetNamedSilentFail("Lanrirel_MoodDepression");
             if (def == null) return;
