@@ -158,8 +158,7 @@ namespace VelneVan
 
             // The condition acts as an opt-in marker. A colonist gets no modifier until a
             // component sweep has added it.
-            var hediff = diffSet.GetFirstHediffOfDef(def);
-            if (hediff == null)
+            if (diffSet.GetFirstHediffOfDef(def) == null)
                 return; // hediff not yet added — skip until it is
 
             float pct = pawn.needs.mood.CurLevelPercentage;
@@ -206,8 +205,7 @@ namespace VelneVan
             var def = DefDatabase<HediffDef>.GetNamedSilentFail("Lanrirel_MoodDepression");
             if (def == null) return;
 
-            var hediff = diffSet.GetFirstHediffOfDef(def);
-            if (hediff == null) return;
+            if (diffSet.GetFirstHediffOfDef(def) == null) return;
 
             float pct = pawn.needs.mood.CurLevelPercentage;
             s.Sanitize();
@@ -246,8 +244,7 @@ namespace VelneVan
             var def = DefDatabase<HediffDef>.GetNamedSilentFail("Lanrirel_MoodDepression");
             if (def == null) return;
 
-            var hediff = diffSet.GetFirstHediffOfDef(def);
-            if (hediff == null) return;
+            if (diffSet.GetFirstHediffOfDef(def) == null) return;
 
             float pct = pawn.needs.mood.CurLevelPercentage;
             s.Sanitize();
