@@ -24,7 +24,7 @@ namespace VelneVan
             // The Harmony id groups every patch made through this instance.
             var harmony = new Harmony("Lanrirel.Melancholia");
 
-            // --- Required: block mental breaks ---
+            // --- Block mental breaks ---
             Type mentalStateHandlerType =
                 AccessTools.TypeByName("Verse.MentalStateHandler")
              ?? AccessTools.TypeByName("RimWorld.MentalStateHandler")
